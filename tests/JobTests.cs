@@ -93,6 +93,8 @@ public class JobTests : SessionTest
         Session.Run(1f);
         Assert.True(f.Girl.agent.speed > 5.25f && f.Girl.transform.position != start);
         Assert.True(f.Girl.heartbeatMusic.pitch > 1f);
+        SoundManager.Instance.SetDiageticMixerSnapshot(0, 1f);
+        Assert.Equal(1, SoundManager.Instance.currentMixerSnapshotID);
         f.Girl.chaseTimer = 0f;
         f.Girl.OnCollideWithPlayer(me.GetComponent<Collider>());
         Session.Run(0.1f);

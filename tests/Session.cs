@@ -153,6 +153,7 @@ sealed class Peer : IDisposable
 {
     private readonly Process process;
     private readonly StringBuilder output = new StringBuilder();
+    private readonly string folder = Directory.CreateTempSubdirectory("peer").FullName;
     public readonly int Port;
 
     public Peer(string cfg, params string[] args)
@@ -161,7 +162,6 @@ sealed class Peer : IDisposable
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        string folder = Directory.CreateTempSubdirectory("peer").FullName;
         string config = Path.Combine(folder, args.Contains("--join") ? "join" : "", "BepInEx", "config");
         Directory.CreateDirectory(config);
         File.WriteAllText(Path.Combine(config, "GhostGirlNowWePlay.cfg"), "[Debug]\nDebugLog = true\n" + cfg);
@@ -182,5 +182,6 @@ sealed class Peer : IDisposable
     {
         process.Kill();
         process.WaitForExit();
+        Directory.Delete(folder, true);
     }
 }

@@ -81,11 +81,8 @@ public class JobTests : SessionTest
     [Fact]
     public void The_chase_pauses_speeds_up_holds_inside_and_ends_outside_without_a_kill()
     {
-        Session.Set("Build-up", "SightingsToPlay", 1);
-        Session.Set("Build-up", "WaitMultiplier", 0.1f);
-        var f = Session.Start();
+        var f = Session.Chasing();
         var me = f.Players[0];
-        Session.RunUntil(() => f.Girl.currentBehaviourStateIndex == 1);
         f.Girl.agent.Warp(me.transform.position + Vector3.forward * 30f);
         Vector3 start = f.Girl.transform.position;
         Session.Run(3.9f);

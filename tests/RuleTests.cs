@@ -49,11 +49,8 @@ public class RuleTests : SessionTest
     [Fact]
     public void She_catches_only_at_the_players_height()
     {
-        Session.Set("Build-up", "SightingsToPlay", 1);
-        Session.Set("Build-up", "WaitMultiplier", 0.1f);
-        var f = Session.Start();
+        var f = Session.Chasing();
         var me = f.Players[0];
-        Session.RunUntil(() => f.Girl.currentBehaviourStateIndex == 1);
         me.transform.position += Vector3.up * 2f;
         Session.RunUntil(() => Vector3.Distance(f.Girl.transform.position, me.transform.position) < 2.1f);
         Session.Run(1f);
@@ -104,11 +101,8 @@ public class RuleTests : SessionTest
     [Fact]
     public void Unseen_in_the_chase_she_jumps_closer_but_not_too_close()
     {
-        Session.Set("Build-up", "SightingsToPlay", 1);
-        Session.Set("Build-up", "WaitMultiplier", 0.1f);
-        var f = Session.Start();
+        var f = Session.Chasing();
         var me = f.Players[0];
-        Session.RunUntil(() => f.Girl.currentBehaviourStateIndex == 1);
         me.transform.rotation = Quaternion.LookRotation(Vector3.back);
         f.Girl.agent.Warp(me.transform.position + Vector3.forward * 50f);
         float before = 0f;

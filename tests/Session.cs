@@ -97,12 +97,19 @@ static class Session
         }
     }
 
-    /// <summary>With the chase from the first sighting, runs until she has caught the player.</summary>
-    public static Facility Caught()
+    /// <summary>With the chase from the first sighting, runs until she starts it.</summary>
+    public static Facility Chasing()
     {
         Set("Build-up", "SightingsToPlay", 1);
         Set("Build-up", "WaitMultiplier", 0.1f);
         var f = Start();
+        RunUntil(() => f.Girl.currentBehaviourStateIndex == 1);
+        return f;
+    }
+
+    public static Facility Caught()
+    {
+        var f = Chasing();
         RunUntil("Caught you!");
         return f;
     }

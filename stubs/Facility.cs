@@ -10,8 +10,8 @@ using UnityEngine.AI;
 public class Facility
 {
     public const int RoomLayer = 8;
-    public static readonly Vector3 Entrance = new Vector3(0f, 0f, 2f);
-    public static readonly Vector3 Ship = new Vector3(0f, 0f, -60f);
+    private static readonly Vector3 Entrance = new Vector3(0f, 0f, 2f);
+    private static readonly Vector3 Ship = new Vector3(0f, 0f, -60f);
 
     public GameObject Root { get; }
     public PlayerControllerB[] Players { get; } = new PlayerControllerB[2];

@@ -270,7 +270,7 @@ namespace Unity.Netcode
             Manager.SendToClients(NetworkManager.Owner, w => { w.Write(NetworkObjectId); w.Write(newOwnerClientId); });
         }
 
-        public void Despawn(bool destroy = true)
+        public void Despawn()
         {
             Manager.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
             Manager.SendToClients(NetworkManager.Despawned, w => w.Write(NetworkObjectId));

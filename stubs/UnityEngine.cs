@@ -26,6 +26,7 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
+        // A game object goes with its components and children, now or after t seconds of game time.
         public static void Destroy(Object obj, float t = 0f)
         {
             if (t > 0f)
@@ -37,11 +38,6 @@ namespace UnityEngine
                 foreach (var c in go.components)
                     c.destroyed = true;
                 go.destroyed = true;
-            }
-            else if (obj is Component c && !(obj is Transform))
-            {
-                c.destroyed = true;
-                c.gameObject.components.Remove(c);
             }
         }
 

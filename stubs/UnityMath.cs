@@ -50,8 +50,6 @@ namespace UnityEngine
             float m = d.magnitude;
             return m <= maxDistanceDelta || m < 1e-6f ? target : current + d / m * maxDistanceDelta;
         }
-
-        public override string ToString() => "(" + x.ToString("0.00") + ", " + y.ToString("0.00") + ", " + z.ToString("0.00") + ")";
     }
 
     public struct Vector2
@@ -158,6 +156,5 @@ namespace UnityEngine
 
         // The maximum is exclusive for ints, as in Unity.
         public static int Range(int minInclusive, int maxExclusive) => minInclusive >= maxExclusive ? minInclusive : random.Next(minInclusive, maxExclusive);
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)random.NextDouble() * (maxInclusive - minInclusive);
     }
 }

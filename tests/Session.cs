@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using GameNetcodeStuff;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;

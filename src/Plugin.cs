@@ -1514,12 +1514,12 @@ namespace GhostGirlNowWePlay
             // and never more than there are. 20 candidates give 5; 2 candidates give 2.
             int best = Mathf.Min(candidates.Count, Mathf.Max(3, candidates.Count / 4));
             var path = new NavMeshPath();
-            for (int tries = 0; tries < candidates.Count; tries++)
+            for (int tries = 0; tries < candidates.Count + best * 2; tries++)
             {
                 // The first best*2 tries pick at random among the top ranks, so she does not
-                // always hide in the same place. Later tries take rank = tries, in list order. A
+                // always hide in the same place. Later tries walk the whole list, in rank order. A
                 // candidate with no complete walking path from the player is skipped.
-                int rank = tries < best * 2 ? UnityEngine.Random.Range(0, best) : tries;
+                int rank = tries < best * 2 ? UnityEngine.Random.Range(0, best) : tries - best * 2;
                 if (rank >= candidates.Count)
                     continue;
                 Vector3 target = candidates[rank].Value;

@@ -176,10 +176,11 @@ namespace UnityEngine.AI
             return Math.Abs(sourcePosition.y) <= maxDistance;
         }
 
+        // The straight line; it reaches only a target on the floor.
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             path.corners = new[] { sourcePosition, targetPosition };
-            path.status = NavMeshPathStatus.PathComplete;
+            path.status = Math.Abs(targetPosition.y) < 0.5f ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathPartial;
             return true;
         }
     }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Unity.Netcode;
 using UnityEngine;
@@ -70,6 +71,17 @@ public class RuleTests : SessionTest
         f.Players[0].transform.position = new Vector3(0f, 0f, -200f);
         Session.RunUntil("No hiding spot found - no game this time.");
         Assert.DoesNotContain("Round 1:", Session.Log);
+    }
+
+    [Fact]
+    public void When_the_best_hiding_spots_cannot_be_walked_to_she_takes_a_lesser_one()
+    {
+        var f = Session.Caught();
+        // Three spots close behind pillars, on ledges off the floor, and three farther back on it.
+        f.Girl.allAINodes = new[] { new Vector3(9f, 1.5f, 41.5f), new Vector3(-9f, 1.5f, 41.5f), new Vector3(9f, 1.5f, 59.5f), new Vector3(9f, 0f, 46f), new Vector3(-9f, 0f, 46f), new Vector3(9f, 0f, 64f) }
+            .Select(p => new GameObject("AINode") { transform = { position = p } }).ToArray();
+        Session.RunUntil("Round 1:");
+        Assert.Equal(0f, f.Girl.transform.position.y);
     }
 
     [Theory]

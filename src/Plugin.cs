@@ -123,8 +123,7 @@ namespace GhostGirlNowWePlay
         {
             get
             {
-                // Clamped to 5 to 30 s.
-                return Mathf.Clamp(hasHost ? hGrace : OutsideGraceSeconds.Value, 5f, ChaseRampSeconds);
+                return Mathf.Clamp(hasHost ? hGrace : OutsideGraceSeconds.Value, 5f, 30f);
             }
         }
         private static float MaxSpeed
@@ -132,7 +131,7 @@ namespace GhostGirlNowWePlay
             get
             {
                 // Clamped to 5.25 to 15.
-                return Mathf.Clamp(hasHost ? hMaxSpeed : ChaseMaxSpeed.Value, ChaseStartSpeed, EasyFindSeconds);
+                return Mathf.Clamp(hasHost ? hMaxSpeed : ChaseMaxSpeed.Value, ChaseStartSpeed, 15f);
             }
         }
         private static float TeleportEvery
@@ -160,7 +159,7 @@ namespace GhostGirlNowWePlay
         {
             get
             {
-                return Mathf.Clamp(hasHost ? hHint : HintEverySeconds.Value, 3f, ChaseRampSeconds);
+                return Mathf.Clamp(hasHost ? hHint : HintEverySeconds.Value, 3f, 30f);
             }
         }
         private static int AgainChance
@@ -285,9 +284,9 @@ namespace GhostGirlNowWePlay
             SightingsToPlay = Config.Bind("Build-up", "SightingsToPlay", 3,
                 new ConfigDescription("She starts chasing the Nth time you notice her (always, no dice roll). Vanilla is the 3rd or 4th time, with an 85% chance. (Host setting)", new AcceptableValueRange<int>(1, 4)));
             OutsideGraceSeconds = Config.Bind("Interior only", "OutsideGraceSeconds", 10f,
-                new ConfigDescription("If the haunted player stays outside the facility this long, she switches to a living player inside. She never appears in the ship. (Host setting)", new AcceptableValueRange<float>(5f, ChaseRampSeconds)));
+                new ConfigDescription("If the haunted player stays outside the facility this long, she switches to a living player inside. She never appears in the ship. (Host setting)", new AcceptableValueRange<float>(5f, 30f)));
             ChaseMaxSpeed = Config.Bind("Chase", "ChaseMaxSpeed", 9f,
-                new ConfigDescription("Her chase starts at vanilla speed (5.25) and reaches this speed after 30 seconds. (Host setting)", new AcceptableValueRange<float>(ChaseStartSpeed, EasyFindSeconds)));
+                new ConfigDescription("Her chase starts at vanilla speed (5.25) and reaches this speed after 30 seconds. (Host setting)", new AcceptableValueRange<float>(ChaseStartSpeed, 15f)));
             ChaseTeleportSeconds = Config.Bind("Chase", "ChaseTeleportSeconds", 4f,
                 new ConfigDescription("During the chase, every this many seconds she teleports closer to you if you are not looking at her. (Host setting)", new AcceptableValueRange<float>(2f, 10f)));
             HideSeconds = Config.Bind("Hide and seek", "HideSeconds", 66.6f,
@@ -295,12 +294,12 @@ namespace GhostGirlNowWePlay
             HideMaxDistance = Config.Bind("Hide and seek", "HideMaxDistance", 66.6f,
                 new ConfigDescription("She hides at most this many meters (straight line) from where you were caught. (Host setting)", new AcceptableValueRange<float>(20f, 120f)));
             HintEverySeconds = Config.Bind("Hide and seek", "HintEverySeconds", 6f,
-                new ConfigDescription("She giggles from her hiding spot every this many seconds. (Host setting)", new AcceptableValueRange<float>(3f, ChaseRampSeconds)));
+                new ConfigDescription("She giggles from her hiding spot every this many seconds. (Host setting)", new AcceptableValueRange<float>(3f, 30f)));
             OneMoreRoundChance = Config.Bind("Hide and seek", "OneMoreRoundChance", 50,
                 new ConfigDescription("Found her after 15-45 s: chance (%) that she wants one more round. Otherwise she sulks and haunts someone else. Under 15 s is always another round, over 45 s never. (Host setting)", new AcceptableValueRange<int>(0, 100)));
             ChaseSoundMood = Config.Bind("Chase", "ChaseSoundMood", 1,
                 new ConfigDescription("How the world sounds during her chase. 0 = normal, 1 = Ghost Girl muffled, 2 = ears ringing (stun grenade), 3 = game over. (Your own setting)", new AcceptableValueRange<int>(0, 3)));
-            SpotDistance = Config.Bind("Hide and seek", "SpotDistance", HardFindSeconds,
+            SpotDistance = Config.Bind("Hide and seek", "SpotDistance", 45f,
                 new ConfigDescription("Seeing her within this many meters counts as finding her: you freeze and she comes to you. (Host setting)", new AcceptableValueRange<float>(5f, 60f)));
             FinaleApparition = Config.Bind("Hide and seek", "FinaleApparition", true,
                 "If true, when time runs out she slowly appears somewhere around you in the darkness before the end. (Your own setting)");
@@ -1381,7 +1380,7 @@ namespace GhostGirlNowWePlay
                 s.HintSource.dopplerLevel = 0f;
                 s.HintSource.rolloffMode = AudioRolloffMode.Linear;
                 s.HintSource.minDistance = 4f;
-                s.HintSource.maxDistance = HardFindSeconds;
+                s.HintSource.maxDistance = 45f;
             }
             int idx = UnityEngine.Random.Range(0, pool.Length);
             // Avoids the same giggle twice in a row: adding 1 to Length-1 and wrapping never lands

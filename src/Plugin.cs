@@ -1584,7 +1584,7 @@ namespace GhostGirlNowWePlay
         private static GameObject blackoutRoot;
         private static Image blackoutImage;
         private static float blackoutStart = -1f, blackoutEnd = -1f, blackoutOverride = -1f;
-        private static float blackoutFadeOut = 0.6f, blackoutFadeIn = 0.25f;
+        private static float blackoutFadeOut = BlackoutFadeOut, blackoutFadeIn = BlackoutFadeIn;
 
         private static void Blackout(float seconds, float fadeIn, float fadeOut)
         {

@@ -2279,10 +2279,10 @@ namespace GhostGirlNowWePlay
                 }
             }
             // Her pending disappear coroutine is stopped so it does not run on after the switch.
-            var wind = Get<Coroutine>(DisappearCoroutineField, girl);
-            if (wind != null)
+            var disappearCoroutine = Get<Coroutine>(DisappearCoroutineField, girl);
+            if (disappearCoroutine != null)
             {
-                girl.StopCoroutine(wind);
+                girl.StopCoroutine(disappearCoroutine);
                 Set(DisappearCoroutineField, girl, null);
             }
 

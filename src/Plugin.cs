@@ -186,11 +186,11 @@ namespace GhostGirlNowWePlay
 
         // ----- per-ghost state -----
 
+        /// <summary>
+        /// Per-ghost state kept beside vanilla's own fields.
+        /// </summary>
         private class GirlState
         {
-            /// <summary>
-            /// Per-ghost state kept beside vanilla's own fields.
-            /// </summary>
             public bool IntervalApplied;
             public bool WasStaring;
             public int LastSeen;
